@@ -59,14 +59,14 @@ internal class Updater {
 	public volatile string Detail = "";
 
 	/// <summary>
-	/// Index paths use forward slashes; they are turned into backslashes and rooted at the game
-	/// folder.
+	/// Index paths use forward slashes; they are turned into the system's separator (a backslash
+	/// on Windows) and rooted at the game folder.
 	/// </summary>
-	string Full(string rel) { return Path.Combine(dir, rel.Replace('/', '\\')); }
+	string Full(string rel) { return Path.Combine(dir, rel.Replace('/', Path.DirectorySeparatorChar)); }
 	bool HasGame { get { return File.Exists(Full(GameExe)); } }
 
 	public static bool IsGame(string d) {
-		return File.Exists(Path.Combine(d, GameExe)) || File.Exists(Path.Combine(d, "pack\\yw_pc.data"));
+		return File.Exists(Path.Combine(d, GameExe)) || File.Exists(Path.Combine(d, "pack", "yw_pc.data"));
 	}
 
 	public Updater(string dir) {
