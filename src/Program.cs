@@ -14,7 +14,6 @@ static class Program {
 		Lang.Init(folder);
 		string site = Environment.GetEnvironmentVariable("PATCH_SITE");
 		if (!string.IsNullOrEmpty(site)) Updater.Site = site;
-		Application.EnableVisualStyles();
 		Application.Run(new MainForm(folder, Array.IndexOf(args, "updated") >= 0));
 	}
 }
