@@ -188,18 +188,17 @@ internal class Updater {
 		List<Entry> need = new List<Entry>();
 		foreach (Entry f in idx.Files) {
 			string path = Full(f.Path);
-			string self = Application.ExecutablePath;
 			// The launcher entry is checked against the running program, wherever it is, and the
 			// cache is never used for it, so it is hashed on every run.
-			bool other = f.Path == SelfExe;
-			if (other) path = self;
+			bool isSelf = f.Path == SelfExe;
+			if (isSelf) path = Application.ExecutablePath;
 			if (!File.Exists(path)) { need.Add(f); seen += f.Size; continue; }
 			// Keep entries only need to exist; their contents are never compared.
 			if (f.Keep) { seen += f.Size; continue; }
 			string stamp = Stamp(path);
 			if ((new FileInfo(path)).Length != f.Size) { need.Add(f); seen += f.Size; continue; }
 			string got;
-			if (!other && cache.TryGetValue(f.Path, out got) && got == stamp + "|" + f.Sha) { seen += f.Size; continue; }
+			if (!isSelf && cache.TryGetValue(f.Path, out got) && got == stamp + "|" + f.Sha) { seen += f.Size; continue; }
 			Status = repair ? "Verific toate fișierele…" : "Verific fișierele…";
 			string h = Util.FileSha(path, delegate(int k) { seen += k; Progress = (double)seen / total; Detail = string.Format(Lang.T("{0} din {1} MB"), Mb(seen), Mb(total)); });
 			// On a mismatch the cache entry is dropped so the next run hashes the file again.
@@ -208,14 +207,14 @@ internal class Updater {
 		SaveCache();
 
 		// the launcher replaces itself by switching its own file names
-		Entry self2 = need.Find(delegate(Entry x) { return x.Path == SelfExe; });
+		Entry self = need.Find(delegate(Entry x) { return x.Path == SelfExe; });
 		// The self-update happens first and ends the run; after the restart, with updated set, the
 		// launcher entry is simply dropped.
-		if (self2 != null) {
-			need.Remove(self2);
+		if (self != null) {
+			need.Remove(self);
 			if (!updated) {
 				Status = "Actualizez patcherul…";
-				string got = Fetch(new List<Entry>(new[] { self2 }))[0];
+				string got = Fetch(new List<Entry>(new[] { self }))[0];
 				string me = Application.ExecutablePath;
 				string old = me + ".old";
 				if (File.Exists(old)) File.Delete(old);
