@@ -33,10 +33,7 @@ static class Lang
 
     static string Loca { get { return Path.Combine(dir, "loca.cfg"); } }
     static string Mark { get { return Path.Combine(dir, "nv_lang.cfg"); } }
-    static bool InGame { get
-    {
-        return File.Exists(Path.Combine(dir, "Metin2Release.exe")) || File.Exists(Path.Combine(dir, "pack", "yw_pc.data"));
-    } }
+    static bool InGame { get { return Updater.IsGame(dir); } }
     /// <summary>
     /// Index into Code and the column T reads; it is volatile, so every thread sees the latest
     /// choice.
