@@ -1,6 +1,6 @@
 /*
- * The rules the jobs rest on: the signed file list, chunk packing, content-defined cuts and the
- * mapping of Windows languages.
+ * The rules the launcher rests on: the signed file list, chunk packing, content-defined cuts and
+ * the mapping of Windows languages.
  */
 using System;
 using System.Collections.Generic;

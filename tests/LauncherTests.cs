@@ -1,6 +1,7 @@
 /*
- * One test a job of the launcher, each run by the program's own classes against the patch server
- * stand-in started in-process on a free loopback port, in temporary folders.
+ * Update, repair, install, error messages, the window and the language choice, each run by the
+ * program's own classes against the patch server stand-in started in-process on a free loopback
+ * port, in temporary folders.
  */
 using System;
 using System.IO;
@@ -12,7 +13,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-public class JobTests {
+public class LauncherTests {
 	static readonly Random rnd = new Random(7);
 
 	static string Folder() {
